@@ -8,7 +8,7 @@ using Microsoft.Xna.Framework.GamerServices;
 namespace Telveria
 {
     /// <summary>
-    /// Joins the first PlayerMatch session it finds and draws the image streamed over it stretched
+    /// Joins the first SystemLink session it finds and draws the image streamed over it stretched
     /// to the screen size. It waits for sign-in first.
     /// </summary>
     public class XBoxVideoFeed : DrawableGameComponent
@@ -85,7 +85,7 @@ namespace Telveria
         void JoinSession()
         {
             using (AvailableNetworkSessionCollection availableSessions =
-                    NetworkSession.Find(NetworkSessionType.PlayerMatch, 4, null))
+                    NetworkSession.Find(NetworkSessionType.SystemLink, 4, null))
             {
                 // With no session found, Update tries again next frame.
                 if (availableSessions.Count == 0)
