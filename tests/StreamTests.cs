@@ -137,6 +137,7 @@ public class StreamTests
         Assert.Equal([64, 48, 3072], Ints(frame[0], 3));
         for (int i = 1; i < 8; i++)
             Assert.Equal([(i - 1) * 450, i < 7 ? 450 : 372], Ints(frame[i], 2));
+        // The colours are the capture's: nothing went out before it.
         Assert.Equal(Enumerable.Range(0, 450).Select(i => i % 64 < 32 ? Red : Blue),
             Enumerable.Range(0, 450).Select(i => frame[1].ReadColor()));
         Assert.Equal([64, 48, 3072], Ints(frame[8], 3));
