@@ -24,7 +24,7 @@ public class StreamTests
     // A feed game whose 800x600 screen shows a red left half and a blue right half.
     static FeedGame Feed()
     {
-        string picture = Path.GetTempFileName();
+        string picture = Path.Combine(AppContext.BaseDirectory, "red-blue.ppm");
         byte[] pixels = Enumerable.Range(0, 800 * 600)
             .SelectMany(i => i % 800 < 400 ? new byte[] { 255, 0, 0 } : new byte[] { 0, 0, 255 }).ToArray();
         File.WriteAllBytes(picture, [.. "P6\n800 600\n255\n"u8, .. pixels]);

@@ -209,7 +209,10 @@ namespace Microsoft.Xna.Framework.Net
             {
                 while (true)
                 {
-                    byte[] packet = reader.ReadBytes(reader.ReadInt32());
+                    int length = reader.ReadInt32();
+                    byte[] packet = reader.ReadBytes(length);
+                    if (packet.Length < length)
+                        break;
                     pending.Enqueue(() => LocalGamers[0].Received.Enqueue((packet, gamer)));
                 }
             }
