@@ -21,7 +21,7 @@ namespace Telveria
         float throttle = 1;
         float throttleTime = 0;
         int colorDataSize = -2;
-        int ibc;
+        int backBufferGrabCount;
 
         ResolveTexture2D screenshot;
         RenderTarget2D renderTarget;
@@ -208,7 +208,7 @@ namespace Telveria
             {
                 networkSession.Update();
             }
-            catch (NetworkException e)
+            catch (NetworkException)
             {
                 // On a network error the chunk size is halved, rounding the kept half up: 450,
                 // 225, 113, 57, and so on down to 1. Nothing in this class raises it again.
@@ -238,7 +238,7 @@ namespace Telveria
             if (networkSession == null || networkSession.RemoteGamers.Count <= 0)
                 return;
 
-            Debug.WriteLine("Grabbing BBuffer " + ibc++);
+            Debug.WriteLine("Grabbing BBuffer " + backBufferGrabCount++);
 
             GraphicsDevice device = this.GraphicsDevice;
             device.ResolveBackBuffer(screenshot);
